@@ -12,7 +12,8 @@ using System.Windows.Forms;
 internal static class Installer
 {
     const string ExpectedVersion = "4.0.0-beta.9+aa059bedb71d95834cfddbffaf306401940740d4";
-    const string BaseUrl = "https://companion-downloads.example/downloads/";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("XPILOT_MOBILE_DOWNLOADS") ??
+        "https://companion-downloads.example/downloads/";
     static string[] manifest;
 
     [STAThread]
