@@ -73,7 +73,6 @@ static class Stand
     {
         string file = Path.Combine(Scratch(), "xPilot");
         File.Copy("/bin/sleep", file);
-        Process.Start("chmod", "+x \"" + file + "\"").WaitForExit();
         return Process.Start(file, "120");
     }
 
