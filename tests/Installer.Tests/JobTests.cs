@@ -13,11 +13,7 @@ public class JobTests
     public void CheckRuntimeFindsTheRuntimeOrExits2()
     {
         Assert.Equal(0, Stand.Run("--check-runtime"));
-        using (Process process = Stand.Start(new[] { "--check-runtime" }, Stand.Scratch()))
-        {
-            process.WaitForExit();
-            Assert.Equal(2, process.ExitCode);
-        }
+        Assert.Equal(2, Stand.Exit(Stand.Start(new[] { "--check-runtime" }, Stand.Scratch())));
     }
 
     [Fact]

@@ -61,7 +61,12 @@ static class Stand
 
     public static int Run(params string[] args)
     {
-        using (Process process = Start(args))
+        return Exit(Start(args));
+    }
+
+    public static int Exit(Process started)
+    {
+        using (Process process = started)
         {
             Assert.True(process.WaitForExit(60000));
             return process.ExitCode;
