@@ -116,7 +116,7 @@ internal static class Installer
         Version existing;
         if (File.Exists(versionPath) &&
             Version.TryParse(File.ReadAllText(versionPath).Trim(), out existing) &&
-            existing > new Version("0.1.4"))
+            existing > new Version(Installation.Version))
             throw new InvalidOperationException("已安装更新版本，请下载最新版安装器。");
 
         string mutexName = @"Local\xpilot-mobile-install-" + HashText(root.ToLowerInvariant());
@@ -131,7 +131,7 @@ internal static class Installer
                 throw new IOException("另一个 xPilot Mobile 安装器正在写入，请稍后重试。");
             ZipFile.ExtractToDirectory(zip, staging);
             RuntimeCheck.CopyFacades(runtime, staging);
-            File.WriteAllText(Path.Combine(staging, "mobile-version.txt"), "0.1.4");
+            File.WriteAllText(Path.Combine(staging, "mobile-version.txt"), Installation.Version);
             File.WriteAllText(Path.Combine(staging, "Bridge", "client-path.txt"), executable);
             Installation.Commit(staging, final, backup, Installation.RequireStopped);
             try { Installation.Remember(executable); } catch { }
@@ -204,7 +204,7 @@ internal static class Installer
 
         public SetupForm(string input, bool wait)
         {
-            Text = "xPilot Mobile " + "0.1.4" + " 安装 / 更新";
+            Text = "xPilot Mobile " + Installation.Version + " 安装 / 更新";
             ClientSize = new System.Drawing.Size(650, 360);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -252,9 +252,7 @@ internal static class Installer
                 Top = 294, Width = 340, Height = 38, Visible = false };
             runtimeDownload.Click += delegate
             {
-                Process.Start(new ProcessStartInfo(
-                    "https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/10.0.13/windowsdesktop-runtime-10.0.13-win-x64.exe")
-                { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(RuntimeCheck.DownloadUrl) { UseShellExecute = true });
             };
             cancel = new Button { Text = "取消等待", Left = 22, Top = 294, Width = 160, Height = 38,
                 Visible = false };
