@@ -11,7 +11,6 @@ using System.Windows.Forms;
 
 internal static class Installer
 {
-    const string ExpectedVersion = "4.0.0-beta.9+aa059bedb71d95834cfddbffaf306401940740d4";
     static readonly string BaseUrl = Environment.GetEnvironmentVariable("XPILOT_MOBILE_DOWNLOADS") ??
         "https://companion-downloads.example/downloads/";
     static string[] manifest;
