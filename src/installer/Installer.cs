@@ -390,7 +390,7 @@ internal static class Installer
                         row[0], @"^xpilot-mobile-[a-f0-9]{64}-part[0-9]+\.bin$"))
                         throw new InvalidDataException("Invalid manifest");
                     string part = Path.Combine(work, row[0]);
-                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(BaseUrl + row[0]);
+                    var request = (HttpWebRequest)WebRequest.Create(BaseUrl + row[0]);
                     request.Timeout = 45000;
                     request.ReadWriteTimeout = 45000;
                     using (var response = request.GetResponse())
