@@ -154,7 +154,7 @@ internal static class Installer
                 .Replace("-", "").ToLowerInvariant();
     }
 
-    static void CreateShortcut(string root)
+    static void CreateShortcut(string executable)
     {
         object shell = null;
         object shortcut = null;
@@ -162,7 +162,7 @@ internal static class Installer
         {
             Type shellType = Type.GetTypeFromProgID("WScript.Shell");
             shell = Activator.CreateInstance(shellType);
-            string executable = Installation.BridgeExecutable(root);
+            string bridge = Installation.BridgeExecutable(executable);
             string link = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                 "xPilot Mobile.lnk");
@@ -170,10 +170,10 @@ internal static class Installer
                 "CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
             Type shortcutType = shortcut.GetType();
             shortcutType.InvokeMember(
-                "TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { executable });
+                "TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { bridge });
             shortcutType.InvokeMember(
                 "WorkingDirectory", BindingFlags.SetProperty, null, shortcut,
-                new object[] { Path.GetDirectoryName(executable) });
+                new object[] { Path.GetDirectoryName(bridge) });
             shortcutType.InvokeMember(
                 "Description", BindingFlags.SetProperty, null, shortcut,
                 new object[] { "xPilot Mobile 配对二维码" });
