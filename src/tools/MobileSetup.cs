@@ -30,8 +30,8 @@ public static class RuntimeCheck
 		string installed = null;
 		try
 		{
-			using (RegistryKey all = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-			using (RegistryKey key = all.OpenSubKey(@"SOFTWARE\dotnet\Setup\InstalledVersions\x64"))
+			using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+			using (RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\dotnet\Setup\InstalledVersions\x64"))
 				if (key != null) installed = key.GetValue("InstallLocation") as string;
 		}
 		catch { }
@@ -167,12 +167,12 @@ public static class Installation
 			foreach (RegistryView view in new RegistryView[] { RegistryView.Registry64, RegistryView.Registry32 })
 				try
 				{
-					using (RegistryKey all = RegistryKey.OpenBaseKey(hive, view))
-					using (RegistryKey software = all.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+					using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
+					using (RegistryKey uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
 					{
-						if (software == null) continue;
-						foreach (string name in software.GetSubKeyNames())
-							using (RegistryKey key = software.OpenSubKey(name))
+						if (uninstall == null) continue;
+						foreach (string name in uninstall.GetSubKeyNames())
+							using (RegistryKey key = uninstall.OpenSubKey(name))
 							{
 								if (key == null || (Convert.ToString(key.GetValue("DisplayName")) ?? "").IndexOf("xPilot", StringComparison.OrdinalIgnoreCase) < 0) continue;
 								add(Convert.ToString(key.GetValue("InstallLocation")) ?? "");
